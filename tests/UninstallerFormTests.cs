@@ -67,7 +67,7 @@ public class UninstallerFormTests : IDisposable {
                 if (box == null) return;
                 boxes.Add(box.Text);
                 answered = box;
-                box.DialogResult = queue.Dequeue();
+                box.DialogResult = queue.Count > 0 ? queue.Dequeue() : DialogResult.Cancel;
             };
             timer.Start();
             ButtonNamed("Desinstalar").PerformClick();
