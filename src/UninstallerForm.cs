@@ -148,7 +148,7 @@ namespace RentAPhoneSetup {
         /// deletes the folder after this process has exited.
         /// </summary>
         void ScheduleInstallDirRemoval() {
-            string cmd = Path.Combine(Path.GetTempPath(), "rap-uninstall-" + Guid.NewGuid().ToString("N") + ".cmd");
+            string scriptPath = Path.Combine(Path.GetTempPath(), "rap-uninstall-" + Guid.NewGuid().ToString("N") + ".cmd");
             // The script waits 3 seconds, then tries rmdir up to 20 times at 1-second intervals.
             // It first leaves the folder via cd, and at the end deletes itself through %~f0.
             string script = "@echo off\r\n"
@@ -161,10 +161,10 @@ namespace RentAPhoneSetup {
                 + ")\r\n"
                 + ":done\r\n"
                 + "del \"%~f0\"\r\n";
-            File.WriteAllText(cmd, script, Encoding.ASCII);
+            File.WriteAllText(scriptPath, script, Encoding.ASCII);
             // Setting EnvironmentVariables requires UseShellExecute = false. The temp working
             // directory keeps the child from holding the install folder as its current directory.
-            ProcessStartInfo psi = new ProcessStartInfo { FileName = Environment.GetEnvironmentVariable("ComSpec"), Arguments = "/c \"" + cmd + "\"", WindowStyle = ProcessWindowStyle.Hidden, WorkingDirectory = Path.GetTempPath(), CreateNoWindow = true, UseShellExecute = false };
+            ProcessStartInfo psi = new ProcessStartInfo { FileName = Environment.GetEnvironmentVariable("ComSpec"), Arguments = "/c \"" + scriptPath + "\"", WindowStyle = ProcessWindowStyle.Hidden, WorkingDirectory = Path.GetTempPath(), CreateNoWindow = true, UseShellExecute = false };
             // The path goes in through the environment, not the script text, so spaces or special
             // characters in it need no batch escaping and the ASCII script never holds it.
             psi.EnvironmentVariables["INSTALL_DIR"] = installDir;
